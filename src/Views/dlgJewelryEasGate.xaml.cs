@@ -4,7 +4,6 @@ using System.Media;
 using System.Windows;
 using DevExpress.Xpf.Core;
 using Dapper;
-using Business.Data.DataAccess;
 using RfidJewellery.Services;
 using Business.Data.Common;
 
