@@ -29,6 +29,12 @@ namespace RfidJewellery.Config
         public decimal DefaultGold22KRate { get; set; } = 6850.00m;
         public decimal DefaultGold18KRate { get; set; } = 5600.00m;
         public decimal DefaultSilverRate { get; set; } = 88.00m;
+        /// <summary>
+        /// Base addresses of the live feeds: COMEX futures quotes (USD per troy ounce) and the USD
+        /// to INR exchange rate.
+        /// </summary>
+        public string YahooFinanceChartBaseUrl { get; set; } = "https://query1.finance.yahoo.com/v8/finance/chart";
+        public string FrankfurterBaseUrl { get; set; } = "https://api.frankfurter.app";
 
         // ─── DYNAMIC PRICING & WASTAGE FORMULA DEFAULTS ─────────────────────
         public decimal ShowroomPremiumPerGram { get; set; } = 0.00m;

@@ -43,6 +43,11 @@ namespace RfidJewellery.Views
             }
         }
 
+        /// <summary>
+        /// A row with a rate above zero updates it; one without sets a new rate.
+        /// </summary>
+        public string UpdateOrSetLabel => Rate > 0 ? "Update rate" : "Set new rate";
+
         public string Icon { get; set; }
         /// <summary>
         /// Carat and piece labels are matched before the gram default. Because the check is a

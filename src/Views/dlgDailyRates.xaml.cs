@@ -365,8 +365,6 @@ namespace RfidJewellery.Views
             // Update static values from the dynamic groups
             foreach (var g in GroupRates)
             {
-                // Only the 24K, 22K, 18K and silver statics are taken from the edited rows.
-                // Platinum and diamond keep their values from the last fetch or the file.
                 if (g.GroupName.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("999"))
                     CurrentGold24KRate = g.Rate;
                 else if (g.GroupName.IndexOf("22K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("916"))
@@ -375,6 +373,10 @@ namespace RfidJewellery.Views
                     CurrentGold18KRate = g.Rate;
                 else if (g.GroupName.IndexOf("Silver", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("925"))
                     CurrentSilverRate = g.Rate;
+                else if (g.GroupName.IndexOf("Platinum", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("950"))
+                    CurrentPlatinumRate = g.Rate;
+                else if (g.GroupName.IndexOf("Diamond", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.IndexOf("Solitaire", StringComparison.OrdinalIgnoreCase) >= 0)
+                    CurrentDiamondRate = g.Rate;
             }
             LastUpdated = DateTime.Now;
 
