@@ -133,7 +133,7 @@ namespace RfidJewellery.Views
             }
         }
 
-        private void BtnEncodeTag_Click(object sender, RoutedEventArgs e)
+        private async void BtnEncodeTag_Click(object sender, RoutedEventArgs e)
         {
             // The EPC box is filled only when an item is selected, so an empty box is taken to
             // mean there is no item. The box is editable, so the user can also clear it.
@@ -154,6 +154,18 @@ namespace RfidJewellery.Views
                                 "Please connect the RFID antenna via USB/Serial port (configured in RFID Settings) before encoding physical tags.\n\n" +
                                 "Tag commissioning simulation recorded.",
                                 "RFID Reader Offline", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            else
+            {
+                // A connected reader writes the EPC to the tag first; a failed write saves nothing.
+                var manager = Drivers.RfidReaderManager.Instance;
+                var writeResult = await manager.ActiveReader.WriteEpcAsync(txtEpc.Text.Trim(), manager.Config.DefaultAccessPasswordHex, txtTid.Text);
+                if (!writeResult.Success)
+                {
+                    MessageBox.Show("Could not write the RFID tag:\n\n" + writeResult.ErrorMessage,
+                                    "Tag Write Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
             }
 
             // Without a selected item nothing is written, but the confirmation message and dialog

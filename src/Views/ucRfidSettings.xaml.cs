@@ -225,6 +225,80 @@ namespace RfidJewellery.Views
             }
         }
 
+        /// <summary>
+        /// Hands the settings on the screen to the reader manager and connects the reader and the
+        /// scale with them. Settings without a control here keep their current values.
+        /// </summary>
+        private async void BtnSaveConnect_Click(object sender, RoutedEventArgs e)
+        {
+            var manager = RfidJewellery.Drivers.RfidReaderManager.Instance;
+            var readerType = (RfidReaderType)cmbReaderType.SelectedItem;
+            string port = txtComPort.Text?.Trim();
+            // Every reader type but the network LLRP reader and the simulator talks over a COM port.
+            if (readerType != RfidReaderType.LlrpStandard && readerType != RfidReaderType.VirtualSimulator && string.IsNullOrWhiteSpace(port))
+            {
+                MessageBox.Show("Please select or enter a COM port for the RFID reader.", "Port Required", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+
+            RfidConfig rfidCfg = manager.Config;
+            rfidCfg.ReaderType = readerType;
+            rfidCfg.PortName = port;
+            rfidCfg.IpAddress = txtIpAddress.Text?.Trim();
+            rfidCfg.AntennaPowerDbm = (int)sldPower.Value;
+            rfidCfg.Region = (FrequencyRegion)cmbRegion.SelectedItem;
+
+            JewelryConfig jewelryCfg = manager.JewelryConfig;
+            jewelryCfg.ScalePortName = txtScalePort.Text?.Trim();
+            jewelryCfg.ScaleBaudRate = int.Parse(((ComboBoxItem)cmbBaudRate.SelectedItem).Content.ToString());
+            jewelryCfg.ScaleDecimalPlaces = cmbScalePrecision.SelectedIndex == 1 ? 2 : 3;
+
+            AntiFraudConfig fraudCfg = manager.AntiFraudConfig;
+            fraudCfg.EnableZeroTrustVerification = chkZeroTrust.IsChecked == true;
+            fraudCfg.EnableTidSiliconCheck = chkTidCheck.IsChecked == true;
+            fraudCfg.EnableLiveWeightValidation = chkWeightCheck.IsChecked == true;
+            if (decimal.TryParse(txtWeightTolerance.Text, out decimal tolerance))
+                fraudCfg.ScaleWeightToleranceGrams = tolerance;
+            fraudCfg.LockPosOnFraud = chkLockPos.IsChecked == true;
+            fraudCfg.CaptureCctvSnapshot = chkCctvSnapshot.IsChecked == true;
+            fraudCfg.CctvCameraSnapshotUrl = txtCctvUrl.Text?.Trim();
+            fraudCfg.CctvCameraUsername = txtCctvUser.Text?.Trim();
+            fraudCfg.CctvCameraPassword = txtCctvPass.Password;
+
+            // The manager reports a failed connection through StatusChanged, so the reader's own
+            // error text is kept for the message below.
+            string readerError = null;
+            EventHandler<string> onStatus = (s, msg) => { if (msg.StartsWith("Reader Error")) readerError = msg; };
+            manager.StatusChanged += onStatus;
+            btnSaveConnect.IsEnabled = false;
+            try
+            {
+                bool readerOk = await manager.InitializeAsync(rfidCfg, fraudCfg, jewelryCfg);
+                bool scaleOk = manager.ActiveScale != null && manager.ActiveScale.IsConnected;
+                lblLiveScaleStream.Text = scaleOk ? $"{manager.ActiveScale.LastStableWeightGrams:F3} g (Stable) - Connected" : "🔴 " + jewelryCfg.ScalePortName + " Not Connected";
+
+                if (readerOk)
+                {
+                    await manager.ActiveReader.SetAntennaPowerAsync(rfidCfg.AntennaPowerDbm);
+                    await manager.ActiveReader.SetFrequencyRegionAsync(rfidCfg.Region);
+                    MessageBox.Show($"✅ RFID Hardware Connected!\n\n• Reader: {manager.ActiveReader.DriverName}\n• Power: {rfidCfg.AntennaPowerDbm} dBm, Region: {rfidCfg.Region}\n• Scale: {(scaleOk ? "Connected on " + jewelryCfg.ScalePortName : "Not connected on " + jewelryCfg.ScalePortName)}", "Hardware Connected", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                else
+                {
+                    MessageBox.Show("Could not connect the RFID reader.\n\n" + (readerError ?? "The reader did not answer.") + $"\n\n• Scale: {(scaleOk ? "Connected" : "Not connected")}", "Reader Offline", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not connect the hardware: " + ex.Message, "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                manager.StatusChanged -= onStatus;
+                btnSaveConnect.IsEnabled = true;
+            }
+        }
+
         private void BtnLaunchTagging_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new RfidJewellery.Views.dlgJewelryTagging();
