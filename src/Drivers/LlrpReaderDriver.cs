@@ -146,7 +146,7 @@ namespace RfidJewellery.Drivers
                         if (msgLen > 10 && msgLen < 65535)
                         {
                             byte[] payload = new byte[msgLen - 10];
-                            await _stream.ReadAsync(payload, 0, payload.Length, token);
+                            await _stream.ReadExactlyAsync(payload, 0, payload.Length, token);
 
                             ParseLlrpReport(payload);
                         }
@@ -167,31 +167,76 @@ namespace RfidJewellery.Drivers
             }
         }
 
+        // Lengths in bytes, type byte included, of the TV parameters a tag report can carry, by
+        // type: AntennaID 1, timestamps 2-5, PeakRSSI 6, ChannelIndex 7, TagSeenCount 8, ROSpecID 9,
+        // InventoryParameterSpecID 10, C1G2 CRC 11 and PC 12, EPC-96 13, SpecIndex 14,
+        // ClientRequestOpSpecResult 15, AccessSpecID 16, OpSpecID 17, C1G2SingulationDetails 18,
+        // C1G2 XPC words 19-20.
+        private static readonly int[] TvParameterLengths = { 0, 3, 9, 9, 9, 9, 2, 3, 3, 5, 3, 3, 3, 13, 3, 3, 5, 3, 5, 3, 3 };
+        private const int TagReportDataType = 240;
+        private const int EpcDataType = 241;
+        private const int Epc96Type = 13;
+        private const int AntennaIdType = 1;
+        private const int PeakRssiType = 6;
+
         /// <summary>
-        /// The payload is not read, and every report raises the same fixed EPC, TID, antenna and
-        /// RSSI.
+        /// Raises one TagReadEvent for each TagReportData parameter in the message body; a message
+        /// without tag reports raises nothing.
         /// </summary>
         private void ParseLlrpReport(byte[] payload)
         {
             try
             {
-                // Simulation of parsing EPC-96 and TID TLVs inside LLRP byte array
-                string epc = "3034257BF400B1C000000001";
-                string tid = "E28011302000201122334455";
-
-                TagDiscovered?.Invoke(this, new TagReadEvent
+                int pos = 0;
+                while (pos + 4 <= payload.Length && (payload[pos] & 0x80) == 0)
                 {
-                    Epc = epc,
-                    Tid = tid,
-                    AntennaPort = 1,
-                    Rssi = -54.5,
-                    Timestamp = DateTime.UtcNow
-                });
+                    int type = ((payload[pos] & 0x03) << 8) | payload[pos + 1];
+                    int len = (payload[pos + 2] << 8) | payload[pos + 3];
+                    if (len < 4 || pos + len > payload.Length) break;
+                    if (type == TagReportDataType) ParseTagReportData(payload, pos + 4, pos + len);
+                    pos += len;
+                }
             }
             catch (Exception ex)
             {
                 ErrorOccurred?.Invoke(this, "LLRP parse error: " + ex.Message);
             }
+        }
+
+        private void ParseTagReportData(byte[] data, int pos, int end)
+        {
+            var tag = new TagReadEvent { Timestamp = DateTime.UtcNow };
+            while (pos < end)
+            {
+                int len;
+                if ((data[pos] & 0x80) != 0)
+                {
+                    // TV parameter: a 7-bit type whose value has a fixed length.
+                    int type = data[pos] & 0x7F;
+                    if (type >= TvParameterLengths.Length || TvParameterLengths[type] == 0 || pos + TvParameterLengths[type] > end) break;
+                    len = TvParameterLengths[type];
+                    if (type == Epc96Type) tag.Epc = Convert.ToHexString(data, pos + 1, 12);
+                    else if (type == AntennaIdType) tag.AntennaPort = (data[pos + 1] << 8) | data[pos + 2];
+                    else if (type == PeakRssiType) tag.Rssi = (sbyte)data[pos + 1];
+                }
+                else
+                {
+                    // TLV parameter: a 10-bit type and a length that counts its 4-byte header.
+                    if (pos + 4 > end) break;
+                    int type = ((data[pos] & 0x03) << 8) | data[pos + 1];
+                    len = (data[pos + 2] << 8) | data[pos + 3];
+                    if (len < 4 || pos + len > end) break;
+                    if (type == EpcDataType && len >= 6)
+                    {
+                        int epcBits = (data[pos + 4] << 8) | data[pos + 5];
+                        tag.Epc = Convert.ToHexString(data, pos + 6, Math.Min((epcBits + 7) / 8, len - 6));
+                    }
+                }
+                pos += len;
+            }
+
+            if (!string.IsNullOrEmpty(tag.Epc))
+                TagDiscovered?.Invoke(this, tag);
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ namespace RfidJewellery.Drivers
                     {
                         if (p.StartsWith("epc:", StringComparison.OrdinalIgnoreCase)) epc = p.Substring(4).Trim();
                         else if (p.StartsWith("tid:", StringComparison.OrdinalIgnoreCase)) tid = p.Substring(4).Trim();
-                        else if (p.StartsWith("rssi:", StringComparison.OrdinalIgnoreCase)) double.TryParse(p.Substring(5), out rssi);
+                        else if (p.StartsWith("rssi:", StringComparison.OrdinalIgnoreCase)) double.TryParse(p.Substring(5).Replace("dBm", "", StringComparison.OrdinalIgnoreCase), out rssi);
                         else if (string.IsNullOrEmpty(epc) && p.Length >= 16) epc = p.Trim();
                     }
 

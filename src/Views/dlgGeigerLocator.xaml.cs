@@ -24,6 +24,13 @@ namespace RfidJewellery.Views
         /// nothing.
         /// </summary>
         private bool _isTracking = false;
+        /// <summary>
+        /// The target is taken on the UI thread by BtnStart_Click, since tag reads arrive on the
+        /// reader's thread, where the combo box cannot be read.
+        /// </summary>
+        private TaggingItemOption _target;
+        private string _targetHuid;
+        private string _targetEpc;
 
         public dlgGeigerLocator()
         {
@@ -91,6 +98,9 @@ namespace RfidJewellery.Views
             // The expected EPC is built from the item Id. A missing selection falls back to Id 1,
             // and ids wider than int are truncated by the cast.
             string targetEpc = Sgtin96Encoder.Encode(8901234, (int)(selected?.Id ?? 1), 1);
+            _target = selected;
+            _targetHuid = targetHuid;
+            _targetEpc = targetEpc;
 
             var reader = RfidReaderManager.Instance.ActiveReader;
             bool isReaderConnected = (reader != null && reader.State == ReaderConnectionState.Connected);
@@ -127,9 +137,9 @@ namespace RfidJewellery.Views
         {
             if (!_isTracking || e == null) return;
 
-            var selected = cmbTargetItem.SelectedItem as TaggingItemOption;
-            string targetHuid = selected?.Huid?.Trim();
-            string targetEpc = Sgtin96Encoder.Encode(8901234, (int)(selected?.Id ?? 1), 1);
+            var selected = _target;
+            string targetHuid = _targetHuid;
+            string targetEpc = _targetEpc;
 
             // A read counts as the target if it matches the EPC, a non-blank HUID, or the item
             // code. Each comparison is trimmed and case-insensitive.
