@@ -93,14 +93,11 @@ namespace RfidJewellery.Views
                 return;
             }
 
-            var selected = cmbTargetItem.SelectedItem as TaggingItemOption;
-            string targetHuid = selected?.Huid?.Trim();
+            _target = cmbTargetItem.SelectedItem as TaggingItemOption;
+            _targetHuid = _target?.Huid?.Trim();
             // The expected EPC is built from the item Id. A missing selection falls back to Id 1,
             // and ids wider than int are truncated by the cast.
-            string targetEpc = Sgtin96Encoder.Encode(8901234, (int)(selected?.Id ?? 1), 1);
-            _target = selected;
-            _targetHuid = targetHuid;
-            _targetEpc = targetEpc;
+            _targetEpc = Sgtin96Encoder.Encode(8901234, (int)(_target?.Id ?? 1), 1);
 
             var reader = RfidReaderManager.Instance.ActiveReader;
             bool isReaderConnected = (reader != null && reader.State == ReaderConnectionState.Connected);
@@ -137,15 +134,11 @@ namespace RfidJewellery.Views
         {
             if (!_isTracking || e == null) return;
 
-            var selected = _target;
-            string targetHuid = _targetHuid;
-            string targetEpc = _targetEpc;
-
             // A read counts as the target if it matches the EPC, a non-blank HUID, or the item
             // code. Each comparison is trimmed and case-insensitive.
-            bool match = string.Equals(e.Epc?.Trim(), targetEpc, StringComparison.OrdinalIgnoreCase)
-                      || (!string.IsNullOrWhiteSpace(targetHuid) && string.Equals(e.Huid?.Trim(), targetHuid, StringComparison.OrdinalIgnoreCase))
-                      || string.Equals(e.ItemCode?.Trim(), selected?.Code?.Trim(), StringComparison.OrdinalIgnoreCase);
+            bool match = string.Equals(e.Epc?.Trim(), _targetEpc, StringComparison.OrdinalIgnoreCase)
+                      || (!string.IsNullOrWhiteSpace(_targetHuid) && string.Equals(e.Huid?.Trim(), _targetHuid, StringComparison.OrdinalIgnoreCase))
+                      || string.Equals(e.ItemCode?.Trim(), _target?.Code?.Trim(), StringComparison.OrdinalIgnoreCase);
 
             if (match)
             {
