@@ -87,16 +87,18 @@ namespace RfidJewellery.Tests
                     // Head, type, 0x49, length 21, password, EPC bank, word 2, 6 words, EPC, checksum, end.
                     Assert.Equal("BB0049001500000000010002000630361F49C8000040000000013E7E", Convert.ToHexString(frame));
 
-                    var tagRead = new TaskCompletionSource<TagReadEvent>();
-                    driver.TagDiscovered += (s, e) => tagRead.TrySetResult(e);
+                    var tags = new ConcurrentQueue<TagReadEvent>();
+                    driver.TagDiscovered += (s, e) => tags.Enqueue(e);
                     Assert.True(await driver.StartInventoryAsync());
-                    // RSSI byte 0x54 (-42 dBm), PC 0x3000 (6 words), EPC, CRC, checksum, end.
-                    host.Write(Convert.FromHexString("BB0222001154300030361F49C8000040000000011234D67E"));
+                    // RSSI byte 0x54 (-42 dBm), PC 0x3000 (6 words), EPC, CRC, checksum, end;
+                    // then a frame whose EPC holds the end byte 0x7E before the frame's end.
+                    host.Write(Convert.FromHexString("BB0222001154300030361F49C8000040000000011234D67E" +
+                        "BB0222001154300030361F49C8000A800000007E12349D7E"));
                     host.Flush();
 
-                    TagReadEvent tag = await tagRead.Task.WaitAsync(TimeSpan.FromSeconds(3));
-                    Assert.Equal("30361F49C800004000000001", tag.Epc);
-                    Assert.Equal(-42.0, tag.Rssi);
+                    await WaitUntil(() => tags.Count >= 2);
+                    Assert.Equal(new[] { "30361F49C800004000000001", "30361F49C8000A800000007E" }, tags.Select(t => t.Epc));
+                    Assert.Equal(-42.0, tags.First().Rssi);
                 }
             }
             finally

@@ -183,8 +183,10 @@ namespace RfidJewellery.Drivers
 
                         frameBuffer[bufferOffset++] = (byte)readByte;
 
-                        // Check if frame end delimiter (0x7E) is reached and length is valid
-                        if (bufferOffset >= 7 && frameBuffer[bufferOffset - 1] == 0x7E)
+                        // Check if frame end delimiter (0x7E) is reached and the frame holds its
+                        // declared length (bytes 3-4) plus the 7 framing bytes
+                        if (bufferOffset >= 7 && frameBuffer[bufferOffset - 1] == 0x7E
+                            && bufferOffset >= (frameBuffer[3] << 8) + frameBuffer[4] + 7)
                         {
                             ParseUhfFrame(frameBuffer, bufferOffset);
                             bufferOffset = 0; // Reset for next frame
