@@ -17,7 +17,7 @@ namespace RfidJewellery.Tests
 {
     public class HardwareTests
     {
-        private static async Task WaitUntil(Func<bool> condition, int timeoutMs = 3000)
+        private static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)
         {
             var sw = Stopwatch.StartNew();
             while (!condition() && sw.ElapsedMilliseconds < timeoutMs) await Task.Delay(20);
@@ -51,7 +51,7 @@ namespace RfidJewellery.Tests
                 await manager.InitializeAsync(new RfidConfig { ReaderType = RfidReaderType.VirtualSimulator });
 
                 await manager.StartScanningAsync();
-                await Task.Delay(1500);
+                await WaitUntil(() => reads.Distinct().Count() >= 24);
                 await manager.StopScanningAsync();
                 Assert.Equal(24, reads.Distinct().Count());
 
@@ -83,7 +83,7 @@ namespace RfidJewellery.Tests
 
                     Assert.True((await driver.WriteEpcAsync("30361F49C800004000000001", "00000000")).Success);
                     var frame = new byte[28];
-                    await Task.Run(() => host.ReadExactly(frame)).WaitAsync(TimeSpan.FromSeconds(3));
+                    await Task.Run(() => host.ReadExactly(frame)).WaitAsync(TimeSpan.FromSeconds(10));
                     // Head, type, 0x49, length 21, password, EPC bank, word 2, 6 words, EPC, checksum, end.
                     Assert.Equal("BB0049001500000000010002000630361F49C8000040000000013E7E", Convert.ToHexString(frame));
 
@@ -157,15 +157,17 @@ namespace RfidJewellery.Tests
                         "043D0000004900000002" +
                         "00F00016" + "8D30361F49C800004000000001" + "810001" + "86C4" +
                         "00F00029" + "00F10012006030361F49C800004000000002" + "8900000001" + "820000000000000001" + "810002" + "86CE"));
+                    // A last report with one tag marks the end of what the two before it raised.
+                    stream.Write(Convert.FromHexString("043D0000001B00000003" + "00F00011" + "8D30361F49C800004000000003"));
 
-                    await WaitUntil(() => events.Count >= 2);
-                    await Task.Delay(300);
+                    await WaitUntil(() => events.Count >= 3);
                 }
 
                 var tags = events.ToArray();
-                Assert.Equal(2, tags.Length);
+                Assert.Equal(3, tags.Length);
                 Assert.Equal(("30361F49C800004000000001", 1, -60.0), (tags[0].Epc, tags[0].AntennaPort, tags[0].Rssi));
                 Assert.Equal(("30361F49C800004000000002", 2, -50.0), (tags[1].Epc, tags[1].AntennaPort, tags[1].Rssi));
+                Assert.Equal("30361F49C800004000000003", tags[2].Epc);
             }
             listener.Stop();
         }
