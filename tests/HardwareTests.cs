@@ -157,8 +157,13 @@ namespace RfidJewellery.Tests
                         "043D0000004900000002" +
                         "00F00016" + "8D30361F49C800004000000001" + "810001" + "86C4" +
                         "00F00029" + "00F10012006030361F49C800004000000002" + "8900000001" + "820000000000000001" + "810002" + "86CE"));
-                    // A last report with one tag marks the end of what the two before it raised.
-                    stream.Write(Convert.FromHexString("043D0000001B00000003" + "00F00011" + "8D30361F49C800004000000003"));
+                    // A last report with one tag marks the end of what the two before it raised. It
+                    // is sent in two parts split inside its header; the pause only lets the driver
+                    // see the first part alone.
+                    stream.Write(Convert.FromHexString("043D0000"));
+                    stream.Flush();
+                    await Task.Delay(500);
+                    stream.Write(Convert.FromHexString("001B00000003" + "00F00011" + "8D30361F49C800004000000003"));
 
                     await WaitUntil(() => events.Count >= 3);
                 }

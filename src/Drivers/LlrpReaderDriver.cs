@@ -131,10 +131,9 @@ namespace RfidJewellery.Drivers
                     // block in a read, so cancellation and the Connected check are seen quickly.
                     if (_stream != null && _stream.DataAvailable)
                     {
-                        int bytesRead = await _stream.ReadAsync(headerBuffer, 0, 10, token);
-                        // A short header read is thrown away and not carried over, so the bytes
-                        // that arrive after it are taken as the start of the next header.
-                        if (bytesRead < 10) continue;
+                        // The header is read whole, even when it arrives over several TCP
+                        // segments, so the stream stays in step with the messages.
+                        await _stream.ReadExactlyAsync(headerBuffer, 0, 10, token);
 
                         // Bytes 2 to 5 of the 10-byte header are read as a big-endian 32-bit
                         // length that counts the header itself. For example, bytes 00 00 00 2A
