@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -77,15 +78,28 @@ namespace RfidJewellery.Tests
                 await WaitUntil(() => File.Exists($"{folder}/reader") && File.Exists($"{folder}/host"));
                 string readerPort = new FileInfo($"{folder}/reader").LinkTarget;
                 using (var host = new FileStream(new FileInfo($"{folder}/host").LinkTarget, FileMode.Open, FileAccess.ReadWrite))
-                using (var driver = new GenericSerialUhfDriver(new RfidConfig { PortName = readerPort }))
+                using (var driver = new GenericSerialUhfDriver(new RfidConfig { PortName = readerPort, ReadTimeoutMs = 10000 }))
                 {
                     Assert.True(await driver.ConnectAsync());
 
-                    Assert.True((await driver.WriteEpcAsync("30361F49C800004000000001", "00000000")).Success);
+                    Task<TagWriteResult> write = driver.WriteEpcAsync("30361F49C800004000000001", "00000000");
                     var frame = new byte[28];
                     await Task.Run(() => host.ReadExactly(frame)).WaitAsync(TimeSpan.FromSeconds(10));
                     // Head, type, 0x49, length 21, password, EPC bank, word 2, 6 words, EPC, checksum, end.
                     Assert.Equal("BB0049001500000000010002000630361F49C8000040000000013E7E", Convert.ToHexString(frame));
+                    // The reader's answer: written, with the tag's PC and new EPC.
+                    host.Write(Convert.FromHexString("BB014900100E300030361F49C800004000000001006F7E"));
+                    host.Flush();
+                    Assert.True((await write).Success);
+
+                    // A write that the reader answers with error 0x10 fails.
+                    write = driver.WriteEpcAsync("30361F49C800004000000001", "00000000");
+                    await Task.Run(() => host.ReadExactly(frame)).WaitAsync(TimeSpan.FromSeconds(10));
+                    host.Write(Convert.FromHexString("BB01FF000110117E"));
+                    host.Flush();
+                    TagWriteResult failed = await write;
+                    Assert.False(failed.Success);
+                    Assert.Contains("0x10", failed.ErrorMessage);
 
                     var tags = new ConcurrentQueue<TagReadEvent>();
                     driver.TagDiscovered += (s, e) => tags.Enqueue(e);
@@ -99,6 +113,8 @@ namespace RfidJewellery.Tests
                     await WaitUntil(() => tags.Count >= 2);
                     Assert.Equal(new[] { "30361F49C800004000000001", "30361F49C8000A800000007E" }, tags.Select(t => t.Epc));
                     Assert.Equal(-42.0, tags.First().Rssi);
+                    // The frames carry no TID, and none is made up.
+                    Assert.Equal("", tags.First().Tid);
                 }
             }
             finally
@@ -129,6 +145,22 @@ namespace RfidJewellery.Tests
                 Assert.Equal(-0.512m, readings[2].WeightGrams);
                 Assert.True(readings[2].IsNegative);
                 Assert.Equal(-0.512m, scale.LastStableWeightGrams);
+
+                // Other units are given in grams, and a PC whose decimal point is a comma still
+                // reads the scale's '.'.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    scale.ParseScaleLine("ST,+  002.500 ct");
+                    scale.ParseScaleLine("ST,+  0.001250 kg");
+                    scale.ParseScaleLine("ST,+  0.100 oz");
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
+                Assert.Equal(new[] { 0.5m, 1.25m, 2.8349523125m }, readings.Skip(3).Select(r => r.WeightGrams));
             }
         }
 

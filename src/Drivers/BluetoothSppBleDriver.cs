@@ -57,6 +57,10 @@ namespace RfidJewellery.Drivers
                 {
                     State = ReaderConnectionState.Connecting;
 
+                    // Reconnecting closes any open port first so the new one can claim the same
+                    // name.
+                    _serialPort?.Close();
+
                     // Open Bluetooth SPP virtual serial port
                     _serialPort = new SerialPort(_config.PortName, _config.BaudRate, Parity.None, 8, StopBits.One);
                     // Open throws if the port is missing or busy; the catch turns that into the

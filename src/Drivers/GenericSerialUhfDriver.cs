@@ -126,10 +126,14 @@ namespace RfidJewellery.Drivers
 
                 _isInventoryRunning = true;
                 State = ReaderConnectionState.Polling;
+                // A second start cancels the loop of the first, so only one loop polls the port.
+                _readLoopCts?.Cancel();
                 _readLoopCts = new CancellationTokenSource();
+                // The token is taken now, as a stop may clear the field before the loop starts.
+                CancellationToken token = _readLoopCts.Token;
 
                 // Background read loop
-                Task.Run(() => InventoryLoopAsync(_readLoopCts.Token));
+                Task.Run(() => InventoryLoopAsync(token));
                 return true;
             });
         }
@@ -252,7 +256,8 @@ namespace RfidJewellery.Drivers
                         epc.Append(frame[8 + i].ToString("X2"));
                     }
 
-                    // Extract optional TID (12 bytes/24 hex chars) if present
+                    // Extract optional TID (12 bytes/24 hex chars) if present; a reply without one
+                    // reports an empty TID.
                     string tid = "";
                     int remainingIdx = 8 + epcBytesLen;
                     // A TID is read only when the payload holds 12 more bytes after the EPC.
@@ -269,7 +274,7 @@ namespace RfidJewellery.Drivers
                     var tagEvent = new TagReadEvent
                     {
                         Epc = epc.ToString(),
-                        Tid = string.IsNullOrEmpty(tid) ? "E2801130200020" + epc.ToString().Substring(Math.Max(0, epc.Length - 8)) : tid,
+                        Tid = tid,
                         ProtocolControl = pc.ToString("X4"),
                         Rssi = rssi,
                         AntennaPort = 1,
@@ -299,8 +304,10 @@ namespace RfidJewellery.Drivers
                     // ISO18000-6C Write Command (0x49)
                     // We write EPC bank (Bank 01) starting at word offset 2.
                     byte[] epcBytes = HexStringToByteArray(newEpcHex);
-                    // Odd byte counts round up to whole 16-bit words, e.g. 12 bytes gives 6 words.
+                    // Odd byte counts round up to whole 16-bit words, e.g. 12 bytes gives 6 words;
+                    // the last word is then padded with a zero byte.
                     int wordsToWrite = (epcBytes.Length + 1) / 2;
+                    Array.Resize(ref epcBytes, wordsToWrite * 2);
                     
                     // The password is left-padded to 8 hex digits, 4 bytes; a null password throws
                     // and returns a failed result.
@@ -331,11 +338,26 @@ namespace RfidJewellery.Drivers
                     frame[frame.Length - 2] = sum;
                     frame[frame.Length - 1] = 0x7E;
 
+                    // Bytes left from earlier commands are dropped so the reply read below is this
+                    // write's.
+                    _serialPort.DiscardInBuffer();
                     _serialPort.Write(frame, 0, frame.Length);
                     Thread.Sleep(100); // Allow radio generation/write cycle
-                    
-                    // Success means only that the frame was written; no reply from the reader is
-                    // read.
+
+                    // The reader answers with command 0x49 once the tag is written, or with 0xFF and
+                    // an error code; no answer within the read timeout throws and fails the write.
+                    // The whole reply is read, [Type] [Cmd] [Len(2)] [Data(N)] [CheckSum] [7E] after
+                    // the head, so none of it is left for the inventory loop.
+                    while (_serialPort.ReadByte() != 0xBB) { }
+                    byte[] reply = new byte[4];
+                    for (int i = 0; i < reply.Length; i++) reply[i] = (byte)_serialPort.ReadByte();
+                    byte[] replyData = new byte[(reply[2] << 8) + reply[3] + 2];
+                    for (int i = 0; i < replyData.Length; i++) replyData[i] = (byte)_serialPort.ReadByte();
+                    if (reply[1] != 0x49)
+                    {
+                        return new TagWriteResult { Success = false, ErrorMessage = $"The reader reported error 0x{replyData[0]:X2}." };
+                    }
+
                     return new TagWriteResult { Success = true, EpcWritten = newEpcHex, TargetBank = MemoryBankEnum.EPC, WordOffset = 2 };
                 }
                 catch (Exception ex)
@@ -388,8 +410,9 @@ namespace RfidJewellery.Drivers
                         for (int i = 1; i < cmd.Length - 2; i++) sum += cmd[i];
                         cmd[cmd.Length - 2] = sum;
                         _serialPort.Write(cmd, 0, cmd.Length);
+                        return true;
                     }
-                    return true;
+                    return false;
                 }
                 catch
                 {

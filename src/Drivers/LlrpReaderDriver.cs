@@ -48,6 +48,8 @@ namespace RfidJewellery.Drivers
             try
             {
                 State = ReaderConnectionState.Connecting;
+                // A client from an earlier or failed connection is closed before it is replaced.
+                _tcpClient?.Close();
                 _tcpClient = new TcpClient();
                 await _tcpClient.ConnectAsync(_config.IpAddress, _config.TcpPort);
                 _stream = _tcpClient.GetStream();
@@ -93,10 +95,14 @@ namespace RfidJewellery.Drivers
             // first pass.
             _isInventoryRunning = true;
             State = ReaderConnectionState.Polling;
+            // A second start cancels the loop of the first, so only one loop reads the stream.
+            _readLoopCts?.Cancel();
             _readLoopCts = new CancellationTokenSource();
+            // The token is taken now, as a stop may clear the field before the loop starts.
+            CancellationToken token = _readLoopCts.Token;
             // The loop runs without being awaited, so its exceptions surface only through
             // ErrorOccurred and the returned task reports only that the loop was started.
-            Task.Run(() => LlrpReadLoopAsync(_readLoopCts.Token));
+            Task.Run(() => LlrpReadLoopAsync(token));
             return Task.FromResult(true);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,11 +18,11 @@ namespace RfidJewellery.Drivers
         private SerialPort _serialPort;
         private CancellationTokenSource _streamCts;
         /// <summary>
-        /// The prefix and unit are optional and the first match is used, so the capture is the
-        /// first number in the line. For example, "ST,+  001.234 g" captures "+" and then fails to
-        /// parse, but "+001.234g" gives 1.234.
+        /// The prefix and unit are optional and the first match is used, so the first group is the
+        /// first number in the line and the second its unit. For example, "ST,+  001.234 g" and
+        /// "+001.234g" both give 1.234 in grams.
         /// </summary>
-        private readonly Regex _continuousRegex = new Regex(@"(?:ST|US|GS|WN|NET|GROSS|S|D|G)?[\s,:]*([+-]?\d+\.?\d*)\s*(?:g|G|kg|KG|ct|CT|oz|OZ)?", 
+        private readonly Regex _continuousRegex = new Regex(@"(?:ST|US|GS|WN|NET|GROSS|S|D|G)?[\s,:]*([+-]?\d+\.?\d*)\s*(g|G|kg|KG|ct|CT|oz|OZ)?", 
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public string DriverName => "Universal Precision Scale Driver (0.001g Essae / Ohaus / CAS / Shimadzu)";
@@ -38,8 +39,9 @@ namespace RfidJewellery.Drivers
             {
                 try
                 {
-                    // Reconnecting closes the old port, but the old read loop and its token source
-                    // are not cancelled here.
+                    // Reconnecting cancels the old read loop and closes the old port, so only the new
+                    // loop reads the new port.
+                    _streamCts?.Cancel();
                     if (_serialPort != null && _serialPort.IsOpen)
                     {
                         _serialPort.Close();
@@ -163,7 +165,8 @@ namespace RfidJewellery.Drivers
                     }
                 }
                 catch (TimeoutException) { /* Suppress timeout, loop waits for next burst */ }
-                catch (OperationCanceledException) { break; }
+                // A read that fails because a disconnect closed the port ends the loop quietly.
+                catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested) { break; }
                 catch (Exception ex)
                 {
                     ErrorOccurred?.Invoke(this, "Scale stream error: " + ex.Message);
@@ -190,8 +193,17 @@ namespace RfidJewellery.Drivers
                 // 3. Extract numeric weight using optimized Regex capture
                 var match = _continuousRegex.Match(rawLine);
                 // A line with no number that parses is dropped without raising any event or error.
-                if (match.Success && decimal.TryParse(match.Groups[1].Value, out decimal parsedWeight))
+                // The scale always sends '.' as its decimal point, whatever the culture of the PC.
+                if (match.Success && decimal.TryParse(match.Groups[1].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal parsedWeight))
                 {
+                    // Kilograms, carats and ounces are converted, so the weight is always in grams.
+                    switch (match.Groups[2].Value.ToLowerInvariant())
+                    {
+                        case "kg": parsedWeight *= 1000m; break;
+                        case "ct": parsedWeight *= 0.2m; break;
+                        case "oz": parsedWeight *= 28.349523125m; break;
+                    }
+
                     // Apply sign
                     if (isNegative && parsedWeight > 0m)
                     {

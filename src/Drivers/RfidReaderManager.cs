@@ -157,10 +157,10 @@ namespace RfidJewellery.Drivers
         {
             if (ActiveReader != null)
             {
-                // The bool result is ignored, so "Started" is reported even when the reader
-                // refuses, for example because its port is closed.
-                await ActiveReader.StartInventoryAsync();
-                StatusChanged?.Invoke(this, "RFID Scanning Started");
+                // "Started" is reported only when the reader starts; one that refuses, for example
+                // because its port is closed, reports its own error.
+                if (await ActiveReader.StartInventoryAsync())
+                    StatusChanged?.Invoke(this, "RFID Scanning Started");
             }
         }
 

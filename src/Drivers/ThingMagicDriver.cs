@@ -49,6 +49,9 @@ namespace RfidJewellery.Drivers
                 try
                 {
                     State = ReaderConnectionState.Connecting;
+                    // Reconnecting closes any open port first so the new one can claim the same
+                    // name.
+                    _serialPort?.Close();
                     // No read or write timeouts are set here, so any reads or writes block with
                     // the SerialPort defaults.
                     _serialPort = new SerialPort(_config.PortName, _config.BaudRate, Parity.None, 8, StopBits.One);
@@ -174,6 +177,9 @@ namespace RfidJewellery.Drivers
                 try
                 {
                     State = ReaderConnectionState.Connecting;
+                    // Reconnecting closes any open port first so the new one can claim the same
+                    // name.
+                    _serialPort?.Close();
                     // No timeouts or DTR/RTS settings are applied, so the SerialPort defaults are
                     // used.
                     _serialPort = new SerialPort(_config.PortName, _config.BaudRate, Parity.None, 8, StopBits.One);
@@ -192,19 +198,25 @@ namespace RfidJewellery.Drivers
 
         public Task<bool> DisconnectAsync()
         {
-            // Unlike the other drivers, there is no try/catch here, so an exception from Close or
-            // Dispose faults the returned task, and Dispose only waits on that task.
             return Task.Run(async () =>
             {
-                await StopInventoryAsync();
-                if (_serialPort != null && _serialPort.IsOpen)
+                try
                 {
-                    _serialPort.Close();
-                    _serialPort.Dispose();
-                    _serialPort = null;
+                    await StopInventoryAsync();
+                    if (_serialPort != null && _serialPort.IsOpen)
+                    {
+                        _serialPort.Close();
+                        _serialPort.Dispose();
+                        _serialPort = null;
+                    }
+                    State = ReaderConnectionState.Disconnected;
+                    return true;
                 }
-                State = ReaderConnectionState.Disconnected;
-                return true;
+                catch (Exception ex)
+                {
+                    ErrorOccurred?.Invoke(this, "Chainway disconnect error: " + ex.Message);
+                    return false;
+                }
             });
         }
 
@@ -243,8 +255,7 @@ namespace RfidJewellery.Drivers
         public Task<bool> SetAntennaPowerAsync(int powerDbm) => Task.FromResult(true);
         public Task<bool> SetFrequencyRegionAsync(FrequencyRegion region) => Task.FromResult(true);
         /// <summary>
-        /// Dispose waits at most one second, and a fault in the disconnect task surfaces here as an
-        /// AggregateException.
+        /// Dispose waits at most one second, and the result is discarded.
         /// </summary>
         public void Dispose() => _ = DisconnectAsync().Wait(1000);
     }

@@ -50,6 +50,9 @@ namespace RfidJewellery.Drivers
                 try
                 {
                     State = ReaderConnectionState.Connecting;
+                    // Reconnecting closes any open port first so the new one can claim the same
+                    // name.
+                    _serialPort?.Close();
                     _serialPort = new SerialPort(_config.PortName, _config.BaudRate, Parity.None, 8, StopBits.One)
                     {
                         ReadTimeout = 1000,
@@ -108,13 +111,17 @@ namespace RfidJewellery.Drivers
 
                 _isInventoryRunning = true;
                 State = ReaderConnectionState.Polling;
+                // A second start cancels the loop of the first, so only one loop reads the port.
+                _readLoopCts?.Cancel();
                 _readLoopCts = new CancellationTokenSource();
+                // The token is taken now, as a stop may clear the field before the loop starts.
+                CancellationToken token = _readLoopCts.Token;
 
                 // Send Zebra ASCII Host Command: .t (Triggers Inventory)
                 byte[] cmd = Encoding.ASCII.GetBytes(".t\r\n");
                 _serialPort.Write(cmd, 0, cmd.Length);
 
-                Task.Run(() => ZebraReadLoopAsync(_readLoopCts.Token));
+                Task.Run(() => ZebraReadLoopAsync(token));
                 return true;
             });
         }
@@ -160,7 +167,8 @@ namespace RfidJewellery.Drivers
                     }
                 }
                 catch (TimeoutException) { /* Continue listening */ }
-                catch (OperationCanceledException) { break; }
+                // A read that fails because a disconnect closed the port ends the loop quietly.
+                catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested) { break; }
                 catch (Exception ex)
                 {
                     ErrorOccurred?.Invoke(this, "Zebra read stream error: " + ex.Message);
@@ -199,7 +207,7 @@ namespace RfidJewellery.Drivers
                         TagDiscovered?.Invoke(this, new TagReadEvent
                         {
                             Epc = epc,
-                            Tid = string.IsNullOrEmpty(tid) ? ("E28011302000" + epc.Substring(Math.Max(0, epc.Length - 8))) : tid,
+                            Tid = tid,
                             Rssi = rssi,
                             AntennaPort = 1,
                             Timestamp = DateTime.UtcNow

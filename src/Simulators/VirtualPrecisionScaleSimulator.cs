@@ -15,6 +15,11 @@ namespace RfidJewellery.Simulators
         private bool _isStable = true;
         private bool _isConnected = false;
         private CancellationTokenSource _streamCts;
+        /// <summary>
+        /// Held while the weight and its stability are written or read together, so the stream
+        /// loop never sends one without the other.
+        /// </summary>
+        private readonly object _weightLock = new object();
 
         public string DriverName => "Virtual Precision Scale Simulator (0.001g Lab Balance)";
         public bool IsConnected => _isConnected;
@@ -29,8 +34,11 @@ namespace RfidJewellery.Simulators
 
         public void SetSimulatedWeight(decimal weightGrams, bool isStable = true)
         {
-            _currentWeight = weightGrams;
-            _isStable = isStable;
+            lock (_weightLock)
+            {
+                _currentWeight = weightGrams;
+                _isStable = isStable;
+            }
             // The raw string always carries a "+" sign, so a negative weight gives "+-" in it
             // while IsNegative is true.
             WeightChanged?.Invoke(this, new ScaleReadingEventArgs 
@@ -52,20 +60,25 @@ namespace RfidJewellery.Simulators
             ConnectionStateChanged?.Invoke(this, true);
 
             // Start a continuous background stream simulator like a physical scale
+            // Each call cancels the earlier loop and starts a new one with its own token, so
+            // connecting twice, or again soon after a disconnect, leaves one loop running.
+            _streamCts?.Cancel();
             _streamCts = new CancellationTokenSource();
-            // Each call starts a new loop and replaces the token source, so connecting twice
-            // leaves the earlier loop running until disconnect clears the connected flag.
+            CancellationToken token = _streamCts.Token;
             _ = Task.Run(async () =>
             {
-                while (!_streamCts.IsCancellationRequested && _isConnected)
+                while (!token.IsCancellationRequested && _isConnected)
                 {
+                    decimal weight;
+                    bool isStable;
+                    lock (_weightLock) { weight = _currentWeight; isStable = _isStable; }
                     // Raised on a thread-pool thread, so handlers that touch UI must marshal back.
                     WeightChanged?.Invoke(this, new ScaleReadingEventArgs 
                     { 
-                        WeightGrams = _currentWeight, 
-                        IsStable = _isStable, 
-                        IsNegative = _currentWeight < 0,
-                        RawString = $"ST,GS,+{_currentWeight:0000.000}g",
+                        WeightGrams = weight, 
+                        IsStable = isStable, 
+                        IsNegative = weight < 0,
+                        RawString = $"ST,GS,+{weight:0000.000}g",
                         Timestamp = DateTime.UtcNow 
                     });
                     await Task.Delay(200); // 5 Hz stream rate

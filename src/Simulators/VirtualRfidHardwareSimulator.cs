@@ -101,23 +101,25 @@ namespace RfidJewellery.Simulators
         /// </summary>
         public Task<bool> StartInventoryAsync()
         {
-            // A second start without stop replaces the token source and leaves the earlier loop
-            // running until the running flag is cleared.
+            // A second start, or a start soon after a stop, cancels the earlier loop, and each
+            // loop keeps its own token, so only one loop sweeps the tray.
             _isInventoryRunning = true;
             State = ReaderConnectionState.Polling;
+            _inventoryCts?.Cancel();
             _inventoryCts = new CancellationTokenSource();
+            CancellationToken token = _inventoryCts.Token;
 
             _ = Task.Run(async () =>
             {
                 // One sweep of 24 tags takes about 24 x 15 ms = 360 ms plus the 300 ms pause.
-                while (!_inventoryCts.Token.IsCancellationRequested && _isInventoryRunning)
+                while (!token.IsCancellationRequested && _isInventoryRunning)
                 {
                     // Emit tags in the tray to simulate antenna sweep
                     foreach (var tag in _mockJewelryTray)
                     {
-                        // Stop clears this flag, so a sweep ends between tags rather than
-                        // finishing the tray.
-                        if (!_isInventoryRunning) break;
+                        // Stop clears this flag and cancels the token, so a sweep ends between tags
+                        // rather than finishing the tray.
+                        if (!_isInventoryRunning || token.IsCancellationRequested) break;
                         
                         // Update timestamp to simulate real-time
                         tag.Timestamp = DateTime.UtcNow;
