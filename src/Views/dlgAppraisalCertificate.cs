@@ -53,7 +53,10 @@ namespace RfidJewellery.Views
                     if (_items.Count > 0) cmbItemSelect.SelectedIndex = 0;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not load items: " + ex.Message, "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void CmbItemSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)

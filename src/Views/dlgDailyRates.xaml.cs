@@ -164,7 +164,7 @@ namespace RfidJewellery.Views
                             if (rate <= 0)
                             {
                                 string name = g.group_name;
-                                if (name.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("999"))
+                                if (name.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || (name.Contains("999") && name.IndexOf("Silver", StringComparison.OrdinalIgnoreCase) < 0))
                                     rate = CurrentGold24KRate;
                                 else if (name.IndexOf("22K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("916"))
                                     rate = CurrentGold22KRate;
@@ -195,7 +195,13 @@ namespace RfidJewellery.Views
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // No default rows stand in for groups that could not be read, so a broadcast
+                // never writes rates onto group Ids that are not these groups.
+                MessageBox.Show("Could not load the jewellery groups: " + ex.Message, "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // If database is empty or groups are zero, fallback to default 7 groups!
             if (GroupRates.Count == 0)
@@ -213,7 +219,7 @@ namespace RfidJewellery.Views
         private static string GetIconForGroup(string name)
         {
             if (string.IsNullOrEmpty(name)) return "💍";
-            if (name.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("999")) return "🥇";
+            if (name.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || (name.Contains("999") && name.IndexOf("Silver", StringComparison.OrdinalIgnoreCase) < 0)) return "🥇";
             if (name.IndexOf("22K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("916")) return "⚜️";
             if (name.IndexOf("18K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("750")) return "✨";
             if (name.IndexOf("14K", StringComparison.OrdinalIgnoreCase) >= 0 || name.Contains("585")) return "🎗️";
@@ -302,7 +308,7 @@ namespace RfidJewellery.Views
 
                 foreach (var g in GroupRates)
                 {
-                    if (g.GroupName.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("999"))
+                    if (g.GroupName.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || (g.GroupName.Contains("999") && g.GroupName.IndexOf("Silver", StringComparison.OrdinalIgnoreCase) < 0))
                         g.RateText = r.Gold24KRate.ToString("N2");
                     else if (g.GroupName.IndexOf("22K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("916"))
                         g.RateText = r.Gold22KRate.ToString("N2");
@@ -365,7 +371,7 @@ namespace RfidJewellery.Views
             // Update static values from the dynamic groups
             foreach (var g in GroupRates)
             {
-                if (g.GroupName.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("999"))
+                if (g.GroupName.IndexOf("24K", StringComparison.OrdinalIgnoreCase) >= 0 || (g.GroupName.Contains("999") && g.GroupName.IndexOf("Silver", StringComparison.OrdinalIgnoreCase) < 0))
                     CurrentGold24KRate = g.Rate;
                 else if (g.GroupName.IndexOf("22K", StringComparison.OrdinalIgnoreCase) >= 0 || g.GroupName.Contains("916"))
                     CurrentGold22KRate = g.Rate;
@@ -385,10 +391,12 @@ namespace RfidJewellery.Views
             SavePersistedRates();
 
             // Update rates of active jewellery in-stock inventory in the database
-            UpdateDatabaseItemRates(GroupRates);
+            bool databaseUpdated = UpdateDatabaseItemRates(GroupRates);
 
             // The event is static, so subscribers stay attached across dialog instances.
             RatesUpdated?.Invoke();
+            // A failed database update has shown its error, and the dialog stays open to try again.
+            if (!databaseUpdated) return;
 
             string summary = string.Join("\n", System.Linq.Enumerable.Select(GroupRates,
                 g => $"  {g.Icon}  {g.GroupName} : ₹{g.Rate:N2} {g.UnitDisplay}"));
@@ -403,9 +411,10 @@ namespace RfidJewellery.Views
 
         /// <summary>
         /// Writes each group's rate into its group row, its item rates, and the selling prices of
-        /// purchase and stock rows that still have unsold quantity.
+        /// purchase and stock rows that still have unsold quantity. Returns false, after showing
+        /// the error, when the database could not be updated.
         /// </summary>
-        private static void UpdateDatabaseItemRates(System.Collections.Generic.IEnumerable<JewelleryGroupRateModel> groups)
+        private static bool UpdateDatabaseItemRates(System.Collections.Generic.IEnumerable<JewelleryGroupRateModel> groups)
         {
             try
             {
@@ -485,10 +494,12 @@ WHERE (type = 'I' OR type IS NULL) AND item_Id IN (
                         conn.Execute(sql);
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("Error broadcasting bullion rates to database: " + ex.Message);
+                MessageBox.Show("Could not update the rates in the database: " + ex.Message, "Rates Broadcast", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
     }

@@ -73,9 +73,9 @@ namespace RfidJewellery.Views
                         cmbTargetItem.SelectedIndex = 0;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Ignore database errors
+                MessageBox.Show("Could not load items: " + ex.Message, "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -85,7 +85,7 @@ namespace RfidJewellery.Views
             lblProximityPct.Text = "0% (Ready to sweep)";
         }
 
-        private void BtnStart_Click(object sender, RoutedEventArgs e)
+        private async void BtnStart_Click(object sender, RoutedEventArgs e)
         {
             if (cmbTargetItem.SelectedItem == null)
             {
@@ -118,11 +118,16 @@ namespace RfidJewellery.Views
 
             try
             {
-                reader.StartInventoryAsync();
+                if (!await reader.StartInventoryAsync())
+                    throw new InvalidOperationException("The reader did not start inventory.");
             }
-            catch
+            catch (Exception ex)
             {
-                // Ignore start errors
+                // A reader that does not start leaves the gauge ready for another try.
+                _isTracking = false;
+                reader.TagDiscovered -= Reader_TagDiscovered;
+                lblProximityPct.Text = "0% (Ready to sweep)";
+                MessageBox.Show("Could not start the reader: " + ex.Message, "RFID Reader Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

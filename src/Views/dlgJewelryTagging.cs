@@ -195,7 +195,8 @@ namespace RfidJewellery.Views
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Debug.WriteLine("Error saving tagged item to DB: " + ex.Message);
+                    MessageBox.Show("Could not save the tagged item: " + ex.Message, "Database Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
             }
 

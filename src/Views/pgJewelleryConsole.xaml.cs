@@ -41,8 +41,9 @@ namespace RfidJewellery.Views
             UpdateGoldRateDisplay();
             UpdateHardwareStatus();
 
-            // Dynamic event subscription: refresh rates display instantly when user saves daily rates
-            dlgDailyRates.RatesUpdated += UpdateGoldRateDisplay;
+            // Dynamic event subscription: refresh rates display instantly when user saves daily rates.
+            // The event is static, so the page subscribes only while it is shown.
+            this.Loaded += (s, e) => dlgDailyRates.RatesUpdated += UpdateGoldRateDisplay;
 
             // Live timer: refresh clock and hardware states every 2 seconds
             this._statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
@@ -60,6 +61,7 @@ namespace RfidJewellery.Views
                 // Stops polling once the page leaves the visual tree. If the page is shown again,
                 // the timer is not restarted here.
                 this._statusTimer?.Stop();
+                dlgDailyRates.RatesUpdated -= UpdateGoldRateDisplay;
             };
 
             // Default active view: Dashboard

@@ -52,7 +52,10 @@ namespace RfidJewellery.Views
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not load locations: " + ex.Message, "Inventory Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
 
             // Cleared first so the editor rebinds to the refilled list instead of keeping the old
             // items.
@@ -251,6 +254,8 @@ namespace RfidJewellery.Views
             // sweep, so one tag can satisfy a match on any of the three keys and repeat reads of
             // the same tag count once.
             HashSet<string> scannedEpcs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The tags themselves, one entry per EPC, for the scanned count.
+            HashSet<string> scannedTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Stopwatch sw = Stopwatch.StartNew();
             lblDuration.Text = "⏳ Scanning...";
             lblMissingCount.Text = "Scanning...";
@@ -262,6 +267,7 @@ namespace RfidJewellery.Views
                 if (tag != null)
                 {
                     if (!string.IsNullOrWhiteSpace(tag.Epc)) scannedEpcs.Add(tag.Epc.Trim());
+                    if (!string.IsNullOrWhiteSpace(tag.Epc)) scannedTags.Add(tag.Epc.Trim());
                     if (!string.IsNullOrWhiteSpace(tag.Huid)) scannedEpcs.Add(tag.Huid.Trim());
                     if (!string.IsNullOrWhiteSpace(tag.ItemCode)) scannedEpcs.Add(tag.ItemCode.Trim());
                 }
@@ -271,15 +277,21 @@ namespace RfidJewellery.Views
 
             try
             {
-                await reader.StartInventoryAsync();
+                if (!await reader.StartInventoryAsync())
+                    throw new InvalidOperationException("The reader did not start inventory.");
                 // The reader collects tags for a fixed 1.5 s window; a shorter one risks reporting
                 // pieces as missing that the reader had not yet picked up.
                 await Task.Delay(1500); // Sweep duration 1.5 seconds
                 await reader.StopInventoryAsync();
             }
-            catch
+            catch (Exception ex)
             {
-                // Ignore reader errors during sweep
+                // A sweep the reader failed is not reconciled, so no piece is reported missing
+                // on a partial scan.
+                lblDuration.Text = "—";
+                lblMissingCount.Text = "Sweep failed";
+                MessageBox.Show("The audit sweep failed: " + ex.Message, "RFID Reader Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             finally
             {
@@ -297,6 +309,10 @@ namespace RfidJewellery.Views
             int presentCount = 0;
             int missingCount = 0;
             int misplacedCount = 0;
+
+            // Misplaced rows that an earlier sweep appended belong to other locations; they are
+            // dropped so that only this location's stock is expected.
+            if (selectedLocId > 0) _displayItems.RemoveAll(i => i.LocId != selectedLocId);
 
             // Stock batches already counted present in this location, so the misplaced pass below
             // does not list them a second time.
@@ -317,11 +333,10 @@ namespace RfidJewellery.Views
                     item.StatusText = "✅ Present";
                     presentCount++;
 
-                    // Matches on item and batch only, not location, so the first such batch found
-                    // is the one recorded even if the same item and batch sits in more than one
-                    // location.
-                    var match = _allStockBatches.FirstOrDefault(x => x.ItemId == item.ItemId && x.BatchNo == item.BatchNo);
-                    if (match != null) matchedAllStock.Add(match);
+                    // Matches on item and batch only, not location, so every location's batch of
+                    // this piece is recorded and none of them is listed as misplaced.
+                    foreach (var match in _allStockBatches.Where(x => x.ItemId == item.ItemId && x.BatchNo == item.BatchNo))
+                        matchedAllStock.Add(match);
                 }
                 else
                 {
@@ -368,9 +383,8 @@ namespace RfidJewellery.Views
 
                 if (extraScannedItems.Count > 0)
                 {
-                    // Misplaced rows are appended to the shown list, so a second sweep without
-                    // Reset starts from a longer list; Reset or a location change rebuilds it from
-                    // stock.
+                    // Misplaced rows are appended to the shown list; the next sweep drops them
+                    // again, and Reset or a location change rebuilds the list from stock.
                     foreach (var extra in extraScannedItems) _displayItems.Add(extra);
                 }
             }
@@ -380,7 +394,7 @@ namespace RfidJewellery.Views
             grdAuditItems.RefreshData();
 
             // Update dashboard
-            lblScannedCount.Text = $"{scannedEpcs.Count} Scanned";
+            lblScannedCount.Text = $"{scannedTags.Count} Scanned";
             lblPresentCount.Text = $"{presentCount} Present";
             lblMissingCount.Text = missingCount == 0 ? "0 Missing" : $"❌ {missingCount} Missing";
             lblMisplacedCount.Text = misplacedCount == 0 ? "0 Misplaced" : $"⚠️ {misplacedCount} Misplaced";

@@ -54,7 +54,10 @@ namespace RfidJewellery.Views
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                DXMessageBox.Show($"Could not load karigars: {ex.Message}", "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void LoadReportData()
@@ -140,7 +143,7 @@ namespace RfidJewellery.Views
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("Error loading Karigar Labor Report: " + ex.Message);
+                DXMessageBox.Show($"Could not load the Karigar Labor Report: {ex.Message}", "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             // Clearing the source first makes the grid re-read the list, since the same list

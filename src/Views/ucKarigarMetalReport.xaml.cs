@@ -74,7 +74,10 @@ namespace RfidJewellery.Views
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                DXMessageBox.Show($"Could not load karigars: {ex.Message}", "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void LoadReportData()
@@ -176,8 +179,9 @@ namespace RfidJewellery.Views
             }
             catch (Exception ex)
             {
-                // Load errors are only written to debug output; the user sees an empty grid.
-                Debug.WriteLine("Error loading Karigar Metal Report: " + ex.Message);
+                // The grid stays empty, and the message tells a failed load from a period with no
+                // records.
+                DXMessageBox.Show($"Could not load the Karigar Metal Report: {ex.Message}", "Database Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             // Resetting to null first makes the grid rebind, since the same list instance is

@@ -12,6 +12,11 @@ namespace RfidJewellery.Views
 {
     public partial class ucRfidSettings : UserControl
     {
+        /// <summary>
+        /// The port the last reader detection found, or null when it found none.
+        /// </summary>
+        private string _detectedRfidPort;
+
         public ucRfidSettings()
         {
             InitializeComponent();
@@ -74,6 +79,7 @@ namespace RfidJewellery.Views
         {
             var rfidKeywords = new[] { "rfid", "impinj", "zebra", "sirit", "thingmagic", "alien", "ch340", "cp210", "ftdi", "uhf" };
             var detectedPort = DetectPortByWmi(rfidKeywords);
+            _detectedRfidPort = detectedPort;
 
             if (!string.IsNullOrEmpty(detectedPort))
             {
@@ -97,9 +103,9 @@ namespace RfidJewellery.Views
             var scaleKeywords = new[] { "scale", "balance", "ohaus", "essae", "cas ", "mettler", "sartorius", "gem", "ch340", "cp2102", "prolific", "pl2303" };
             string detectedPort = DetectPortByWmi(scaleKeywords);
             
-            // Call this only after the reader detection has set its selection, or the exclusion
-            // has nothing to compare against.
-            string excludedPort = cmbRfidComPort.SelectedItem?.ToString();
+            // Only a port that the reader detection found is excluded; the reader combo's default
+            // first port may well be the scale's.
+            string excludedPort = _detectedRfidPort;
             // The two keyword lists overlap on "ch340", so one adapter can match both. A second
             // search then skips the port the reader already holds.
             if (!string.IsNullOrEmpty(detectedPort) && !string.IsNullOrEmpty(excludedPort) && detectedPort == excludedPort)
@@ -133,8 +139,10 @@ namespace RfidJewellery.Views
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'"))
+                using (ManagementObjectCollection devices = searcher.Get())
                 {
-                    foreach (ManagementObject device in searcher.Get())
+                    foreach (ManagementObject device in devices)
+                    using (device)
                     {
                         string name = device["Name"]?.ToString() ?? "";
                         string nameLower = name.ToLowerInvariant();
