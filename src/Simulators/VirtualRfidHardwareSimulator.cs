@@ -46,7 +46,7 @@ namespace RfidJewellery.Simulators
 
         private void InitializeMockTray()
         {
-            string[] purities = { "H8K92A", "J4M19C", "R7X55B", "K2P88D", "W9L33E", "N6T44F", "M1Q77G", "B5V22H" };
+            string[] huids = { "H8K92A", "J4M19C", "R7X55B", "K2P88D", "W9L33E", "N6T44F", "M1Q77G", "B5V22H" };
             
             // Item i gets code JWL-(1000+i); items 1-8 are 22K rings, 9-16 18K bangles, 17-24 24K
             // coins.
@@ -56,7 +56,7 @@ namespace RfidJewellery.Simulators
                 string epc = $"3034257BF400B1C0{i:X8}";
                 string tid = $"E2801130200020{i:X10}";
                 // The eight codes repeat every eight items, so item 9 shares item 1's code.
-                string huid = purities[(i - 1) % purities.Length];
+                string huid = huids[(i - 1) % huids.Length];
                 // Gross weight steps by 0.250 g from 4.250 g (item 1) to 10.000 g (item 24); net
                 // is gross less the fixed 0.200 g stone.
                 decimal weight = 4.000m + (i * 0.250m);

@@ -185,9 +185,9 @@ namespace RfidJewellery.Views
                 decimal gold22k = dlgDailyRates.CurrentGold22KRate;
                 // This is the per-gram 22K rate times ten, shown as a price per 10 g. For example,
                 // 6500.00 /g becomes "₹ 65,000 /10g".
-                decimal gold1kg = gold22k * 10m;
+                decimal gold10g = gold22k * 10m;
 
-                txtGoldRate.Text = $"₹ {gold1kg:N0} /10g";
+                txtGoldRate.Text = $"₹ {gold10g:N0} /10g";
                 lblGoldRateSub.Text = $"₹ {gold22k:N2} /g · Benchmark";
             }
             catch { }

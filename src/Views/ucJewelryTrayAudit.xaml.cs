@@ -253,7 +253,7 @@ namespace RfidJewellery.Views
             // Case-insensitive set holding every EPC, HUID and item code reported during the
             // sweep, so one tag can satisfy a match on any of the three keys and repeat reads of
             // the same tag count once.
-            HashSet<string> scannedEpcs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> scannedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The tags themselves, one entry per EPC, for the scanned count.
             HashSet<string> scannedTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Stopwatch sw = Stopwatch.StartNew();
@@ -266,10 +266,10 @@ namespace RfidJewellery.Views
             {
                 if (tag != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(tag.Epc)) scannedEpcs.Add(tag.Epc.Trim());
+                    if (!string.IsNullOrWhiteSpace(tag.Epc)) scannedKeys.Add(tag.Epc.Trim());
                     if (!string.IsNullOrWhiteSpace(tag.Epc)) scannedTags.Add(tag.Epc.Trim());
-                    if (!string.IsNullOrWhiteSpace(tag.Huid)) scannedEpcs.Add(tag.Huid.Trim());
-                    if (!string.IsNullOrWhiteSpace(tag.ItemCode)) scannedEpcs.Add(tag.ItemCode.Trim());
+                    if (!string.IsNullOrWhiteSpace(tag.Huid)) scannedKeys.Add(tag.Huid.Trim());
+                    if (!string.IsNullOrWhiteSpace(tag.ItemCode)) scannedKeys.Add(tag.ItemCode.Trim());
                 }
             };
 
@@ -324,9 +324,9 @@ namespace RfidJewellery.Views
                 // A piece counts as present if any one of its expected EPC, HUID or item code was
                 // read; null fields become "", which the set never holds because blank reads are
                 // skipped.
-                bool isPresent = scannedEpcs.Contains(item.ExpectedEpc?.Trim() ?? "") ||
-                                 scannedEpcs.Contains(item.Huid?.Trim() ?? "") ||
-                                 scannedEpcs.Contains(item.ItemCode?.Trim() ?? "");
+                bool isPresent = scannedKeys.Contains(item.ExpectedEpc?.Trim() ?? "") ||
+                                 scannedKeys.Contains(item.Huid?.Trim() ?? "") ||
+                                 scannedKeys.Contains(item.ItemCode?.Trim() ?? "");
 
                 if (isPresent)
                 {
@@ -355,9 +355,9 @@ namespace RfidJewellery.Views
                     if (stockItem.LocId == selectedLocId) continue;
                     if (matchedAllStock.Contains(stockItem)) continue;
 
-                    bool wasScanned = scannedEpcs.Contains(stockItem.ExpectedEpc?.Trim() ?? "") ||
-                                      scannedEpcs.Contains(stockItem.Huid?.Trim() ?? "") ||
-                                      scannedEpcs.Contains(stockItem.ItemCode?.Trim() ?? "");
+                    bool wasScanned = scannedKeys.Contains(stockItem.ExpectedEpc?.Trim() ?? "") ||
+                                      scannedKeys.Contains(stockItem.Huid?.Trim() ?? "") ||
+                                      scannedKeys.Contains(stockItem.ItemCode?.Trim() ?? "");
 
                     if (wasScanned)
                     {

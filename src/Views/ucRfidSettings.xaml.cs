@@ -216,11 +216,11 @@ namespace RfidJewellery.Views
             }
             else
             {
-                var openPorts = SerialPort.GetPortNames();
+                var portNames = SerialPort.GetPortNames();
                 // This only checks that the port name exists on the system. Whether data flows
                 // from it is not tested.
-                bool isOpen = openPorts.Contains(port, StringComparer.OrdinalIgnoreCase);
-                if (isOpen)
+                bool portExists = portNames.Contains(port, StringComparer.OrdinalIgnoreCase);
+                if (portExists)
                 {
                     lblLiveScaleStream.Text = "Port " + port + " Available (Awaiting Weight Data)";
                     MessageBox.Show("Serial port " + port + " is open and available on this system.\n\nMake sure your balance is powered ON, configured at the correct baud rate (default 9600), and continuous print/stream mode is enabled on the scale menu.", "Scale Port Available", MessageBoxButton.OK, MessageBoxImage.Information);
