@@ -322,7 +322,7 @@ namespace RfidJewellery.Drivers
                     frame[4] = (byte)((9 + epcBytes.Length) & 0xFF);
                     
                     Array.Copy(accessPwd, 0, frame, 5, 4);
-                    frame[9] = 0x01; // Bank: EPC (Bank 01)
+                    frame[9] = (byte)MemoryBankEnum.EPC; // Bank: EPC (Bank 01)
                     frame[10] = 0x00; // WordAddr high byte
                     frame[11] = 0x02; // WordAddr 2 (Start of EPC data)
                     frame[12] = (byte)(wordsToWrite >> 8);

@@ -195,10 +195,8 @@ namespace RfidJewellery.Views
             // Weight is sent as the stored gross value, not the text in txtWeight, so edits to the
             // weight box are not shared.
             decimal weight = cmbItemSelect.SelectedItem is TaggingItemOption it ? it.Weight : 0.000m;
-            string purity = txtPurity.Text;
-            string huid = txtHuid.Text;
 
-            string waUrl = JewelryCertificateService.BuildWhatsAppShareUrl(txtPhone.Text, huid, itemName, weight, purity);
+            string waUrl = JewelryCertificateService.BuildWhatsAppShareUrl(txtPhone.Text, txtHuid.Text, itemName, weight, txtPurity.Text);
 
             try
             {

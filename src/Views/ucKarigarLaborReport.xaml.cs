@@ -45,8 +45,7 @@ namespace RfidJewellery.Views
 
                     // Tag 0 marks the all-karigars entry; LoadReportData treats any id of 0 or
                     // less as no filter.
-                    var def = new ComboBoxItem { Content = "All Karigars", Tag = (long)0, IsSelected = true };
-                    cmbKarigar.Items.Add(def);
+                    cmbKarigar.Items.Add(new ComboBoxItem { Content = "All Karigars", Tag = 0L, IsSelected = true });
 
                     foreach (var k in karigars)
                     {
@@ -110,11 +109,11 @@ namespace RfidJewellery.Views
 
                     foreach (var row in queryResult)
                     {
-                        string voucherNo = (string)row.RefNo;
+                        string voucherNo = row.RefNo;
                         DateTime refDt = Convert.ToDateTime(row.RefDt);
                         // Orders whose assembled_by matches no Brokerage row come back with a null
                         // name from the LEFT JOIN.
-                        string karigarName = (string)(row.KarigarName ?? "Unassigned");
+                        string karigarName = row.KarigarName ?? "Unassigned";
                         decimal netWeight = Convert.ToDecimal(row.FinishedNetWt ?? 0);
                         decimal totalAmount = Convert.ToDecimal(row.TotalAmount ?? 0);
 

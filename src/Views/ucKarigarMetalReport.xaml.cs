@@ -65,8 +65,7 @@ namespace RfidJewellery.Views
                     cmbKarigar.Items.Clear();
                     // The "All" entry carries Tag 0, which LoadReportData treats as no karigar
                     // filter.
-                    var allItem = new ComboBoxItem { Content = "All Karigars", Tag = 0L, IsSelected = true };
-                    cmbKarigar.Items.Add(allItem);
+                    cmbKarigar.Items.Add(new ComboBoxItem { Content = "All Karigars", Tag = 0L, IsSelected = true });
 
                     foreach (var k in karigars)
                     {
